@@ -7,7 +7,6 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using System.Windows.Forms;
 using Microsoft.Win32;
-using Setup.CustomActions;
 using Xunit;
 
 // The tests share the registry folder, TEMP and the display: one at a time.
