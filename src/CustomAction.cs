@@ -268,7 +268,7 @@ namespace Setup.CustomActions
                 if (!string.IsNullOrEmpty(tmpTargetPlatform) &&
                     (tmpTargetPlatform.ToLower() == "amd64" ||
                      tmpTargetPlatform.ToLower() == "x64") &&
-                    savedState[Keys.TargetOS64].ToString() == "501")
+                    savedState[Keys.TargetOS64].ToString() == "502")
                 {
                     // NOTICE: Install AIR runtime on WinXP 64bit not possible due to a bug in adobe's installer
                     promptUserToManuallyInstallAIROnWinXPx64(savedState, savedState[Keys.AIRRuntimePath].ToString());
@@ -374,8 +374,6 @@ namespace Setup.CustomActions
                     dpinstInstaller(InstallAction.Uninstall, Path.Combine(savedState[Keys.FTDIDir].ToString(), savedState[Keys.DPInstName].ToString()), infFiles.FDTIBus, true, false);
                     dpinstInstaller(InstallAction.Uninstall, Path.Combine(savedState[Keys.FTDIDir].ToString(), savedState[Keys.DPInstName].ToString()), infFiles.FDTIPort, true, false);
 
-                    // Throws if the value is absent, which ends the phase in the catch block and
-                    // skips the Atmel removal and the COM port cleanup below.
                     delIgnoreFtdiSerNumberKey();
                     if (isInstallAtmeldrivers)
                     {
@@ -414,9 +412,13 @@ namespace Setup.CustomActions
         {
             IList<int> ret = new List<int>();
             // Opened read-only; the key exists only while the system has at least one serial port,
-            // otherwise OpenSubKey returns null and GetValueNames throws.
+            // otherwise OpenSubKey returns null and the list stays empty.
             RegistryKey k =
             Registry.LocalMachine.OpenSubKey(mySerialComReg, false);
+            if (k == null)
+            {
+                return ret;
+            }
             string[] valueNames = k.GetValueNames();
 
             foreach (string s in valueNames)
@@ -497,6 +499,7 @@ namespace Setup.CustomActions
             // missing ComDB value makes the cast above yield null and the Length access throw
             // before anything is written.
             RegKeySer.SetValue(myBlockingKey, res);
+            RegKeySer.Close();
         }
         #endregion
         #region Help-functions
@@ -523,6 +526,11 @@ namespace Setup.CustomActions
                 isReaderFound =
                 (openWithKeyExtension != null
                 && openWithKeyExtension.SubKeyCount > 0);
+                if (openWithKeyExtension != null)
+                {
+                    openWithKeyExtension.Close();
+                }
+                pdfExtension.Close();
             }
             return isReaderFound;
         }
@@ -640,8 +648,8 @@ namespace Setup.CustomActions
                         }
                         catch (Exception e)
                         {
-                            // A failed install is only reported; the method still returns true.
                             reportError("Could not finish the installation of drivers.\n" + e.Message, myCaption);
+                            return false;
                         }
                         break;
                     #endregion
@@ -743,6 +751,7 @@ namespace Setup.CustomActions
                     catch (Exception e)
                     {
                         reportError("Could not finish the installation of AIRRuntime.\n" + e.Message, myCaption);
+                        return false;
                     }
                     break;
                 #endregion
@@ -786,9 +795,9 @@ namespace Setup.CustomActions
         {
             // CreateSubKey opens the key and creates it if it is missing.
             RegistryKey RegKeyIgnoreHWSerNum = Registry.LocalMachine.CreateSubKey(myFtdiRegSerKey);
-            // DeleteValue without a second argument throws ArgumentException when the value does
-            // not exist.
-            RegKeyIgnoreHWSerNum.DeleteValue(myFtdiRegSerValue);
+            // A value that does not exist is not an error: there is nothing to delete.
+            RegKeyIgnoreHWSerNum.DeleteValue(myFtdiRegSerValue, false);
+            RegKeyIgnoreHWSerNum.Close();
         }
         /// <summary>
         /// This method sets the IgnoreHWSerNum04036001-key
@@ -798,6 +807,7 @@ namespace Setup.CustomActions
             RegistryKey RegKeyIgnoreHWSerNum = Registry.LocalMachine.CreateSubKey(myFtdiRegSerKey);
             // A one-byte binary value of 1 is written, replacing any existing value.
             RegKeyIgnoreHWSerNum.SetValue(myFtdiRegSerValue, new byte[] { 1 }, RegistryValueKind.Binary);
+            RegKeyIgnoreHWSerNum.Close();
         }
         /// <summary>
         /// Checks whether any config data exist in the userprofile directory and
@@ -963,18 +973,20 @@ namespace Setup.CustomActions
         /// <returns>valid parameter otherwise behaves like standard shell message box</returns>
         private DialogResult showMessageBox(IDictionary theSavedState, string text, string caption, MessageBoxButtons buttons, MessageBoxIcon icon)
         {
-            // The installer window is found by its caption, which must equal the product name; a
-            // handle is never released because the wrapper is not disposed.
-            WindowHandleWrapper wnd = new WindowHandleWrapper(theSavedState[Keys.ProductName].ToString());
-            // With no matching msiexec window the box has no owner and may open behind the setup
-            // window.
-            if (wnd.Handle == IntPtr.Zero)
+            // The installer window is found by its caption, which must equal the product name; the
+            // wrapper releases the handle when it is disposed.
+            using (WindowHandleWrapper wnd = new WindowHandleWrapper(theSavedState[Keys.ProductName].ToString()))
             {
-                return MessageBox.Show(text, caption, buttons, icon);
-            }
-            else //valid window handle from installer gui
-            {
-                return MessageBox.Show(wnd, text, caption, buttons, icon);
+                // With no matching msiexec window the box has no owner and may open behind the setup
+                // window.
+                if (wnd.Handle == IntPtr.Zero)
+                {
+                    return MessageBox.Show(text, caption, buttons, icon);
+                }
+                else //valid window handle from installer gui
+                {
+                    return MessageBox.Show(wnd, text, caption, buttons, icon);
+                }
             }
         }
         /// <summary>

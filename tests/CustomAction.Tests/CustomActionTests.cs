@@ -56,7 +56,7 @@ namespace Setup.CustomActions.Tests
         [Fact]
         public void Commit_On64BitXP_AsksForManualHelpRuntimeInstall()
         {
-            Hashtable theState = InstalledState("501");
+            Hashtable theState = InstalledState("502");
 
             var theBoxes = Answering(() => NewCustomAction().Commit(theState), DialogResult.OK, DialogResult.OK);
 
@@ -182,6 +182,12 @@ namespace Setup.CustomActions.Tests
             CustomAction.ClearBlockedComPorts();
 
             Assert.Equal(new byte[] { 0x12, 0x02, 0x00 }, Registry.LocalMachine.OpenSubKey(ComDBKey).GetValue("ComDB"));
+
+            // With no serial port left Windows drops the SERIALCOMM key: only COM1/COM2 stay reserved.
+            Registry.LocalMachine.DeleteSubKeyTree(SerialCommKey);
+            Assert.Empty(CustomAction.GetComPortList());
+            CustomAction.ClearBlockedComPorts();
+            Assert.Equal(new byte[] { 0x02, 0x00, 0x00 }, Registry.LocalMachine.OpenSubKey(ComDBKey).GetValue("ComDB"));
         }
 
         [Fact]
