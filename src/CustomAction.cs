@@ -89,7 +89,7 @@ namespace Setup.CustomActions
         /// <returns></returns>
         private DialogResult askToDeleteConfigData(IDictionary theSavedState)
         {
-            string theProductName = theSavedState["productname"].ToString();
+            string theProductName = theSavedState[Keys.ProductName].ToString();
             string theCaption = "Delete configuration data?";
             string theText = "Found configuration data of " + theProductName + ".\n" +
                             "If you want to keep your configuration for another/higher version of " + theProductName + " it is recommended to keep the configuration data.\n" +
@@ -108,14 +108,14 @@ namespace Setup.CustomActions
             if (isReaderFound)
             {
                 theText = "The installation of the Adobe AIR Runtime failed. "
-                       + "You need the Adobe AIR Runtime to use the full HelpSystem of " + theSavedState["productname"].ToString() + " or you can use your "
+                       + "You need the Adobe AIR Runtime to use the full HelpSystem of " + theSavedState[Keys.ProductName].ToString() + " or you can use your "
                        + "installed PDF Reader for the alternative PDF-Helpfile.\n"
                        + "Please visit www.adobe.com to download the latest version of the Adobe AIR Runtime and install it, if you want to use the full Helpsystem instead of the PDF-Helpfile.";
             }
             else
             {
                 theText = "The installation of the Adobe AIR Runtime failed. "
-                        + "You either need the Adobe AIR Runtime to use the full HelpSystem of " + theSavedState["productname"].ToString() + " "
+                        + "You either need the Adobe AIR Runtime to use the full HelpSystem of " + theSavedState[Keys.ProductName].ToString() + " "
                         + "or the Adobe Reader for the alternative PDF-Helpfile.\n"
                         + "Please visit www.adobe.com to download the latest version of the Adobe AIR Runtime or the AdobeReader and install it before using CircuitPro.";
             }
@@ -317,14 +317,14 @@ namespace Setup.CustomActions
                     if (isInstallAtmeldrivers)
                     {
                         // At atmel recommends to uninstall all drivers related with their device separately.
-                        dpinstInstaller(InstallAction.Uninstall, Path.Combine(savedState[Keys.AtmelVCOMDir].ToString(), savedState[Keys.DPInstName].ToString()), "at32uc3xxx_cdc.inf", false, true);
-                        dpinstInstaller(InstallAction.Uninstall, Path.Combine(savedState[Keys.AtmelVCOMDir].ToString(), savedState[Keys.DPInstName].ToString()), "avr_cdc.inf", false, true);
+                        dpinstInstaller(InstallAction.Uninstall, Path.Combine(savedState[Keys.AtmelVCOMDir].ToString(), savedState[Keys.DPInstName].ToString()), infFiles.AtmelVirtualCOMa, false, true);
+                        dpinstInstaller(InstallAction.Uninstall, Path.Combine(savedState[Keys.AtmelVCOMDir].ToString(), savedState[Keys.DPInstName].ToString()), infFiles.AtmelVirtualCOMb, false, true);
                         String theInstallationPlatform = savedState[Keys.TargetPlatform].ToString();
                         // Don't uninstall driver for Atmel USB on x64 systems (except isInstallAtmelUsbdriverOnX64Systems==true)
                         if ((theInstallationPlatform != "AMD64" && theInstallationPlatform != "amd64" && theInstallationPlatform != "X64" && theInstallationPlatform != "x64") ||
                             isInstallAtmelUSBdriverOnX64Systems)
                         {
-                            dpinstInstaller(InstallAction.Uninstall, Path.Combine(savedState[Keys.AtmelUSBDir].ToString(), savedState[Keys.DPInstName].ToString()), "atmel_usb_dfu.inf", false, true);
+                            dpinstInstaller(InstallAction.Uninstall, Path.Combine(savedState[Keys.AtmelUSBDir].ToString(), savedState[Keys.DPInstName].ToString()), infFiles.AtmelUSB, false, true);
                         }
                     }
                 }
@@ -378,14 +378,14 @@ namespace Setup.CustomActions
                     if (isInstallAtmeldrivers)
                     {
                         // Atmel recommends to uninstall all drivers related with their device separately.
-                        dpinstInstaller(InstallAction.Uninstall, Path.Combine(savedState[Keys.AtmelVCOMDir].ToString(), savedState[Keys.DPInstName].ToString()), "at32uc3xxx_cdc.inf", false, true);
-                        dpinstInstaller(InstallAction.Uninstall, Path.Combine(savedState[Keys.AtmelVCOMDir].ToString(), savedState[Keys.DPInstName].ToString()), "avr_cdc.inf", false, true);
+                        dpinstInstaller(InstallAction.Uninstall, Path.Combine(savedState[Keys.AtmelVCOMDir].ToString(), savedState[Keys.DPInstName].ToString()), infFiles.AtmelVirtualCOMa, false, true);
+                        dpinstInstaller(InstallAction.Uninstall, Path.Combine(savedState[Keys.AtmelVCOMDir].ToString(), savedState[Keys.DPInstName].ToString()), infFiles.AtmelVirtualCOMb, false, true);
                         String theInstallationPlatform = savedState[Keys.TargetPlatform].ToString();
                         // Don't uninstall driver for Atmel USB on x64 systems (except isInstallAtmelUsbdriverOnX64Systems==true)
                         if ((theInstallationPlatform != "AMD64" && theInstallationPlatform != "amd64" && theInstallationPlatform != "X64" && theInstallationPlatform != "x64") ||
                             isInstallAtmelUSBdriverOnX64Systems)
                         {
-                            dpinstInstaller(InstallAction.Uninstall, Path.Combine(savedState[Keys.AtmelUSBDir].ToString(), savedState[Keys.DPInstName].ToString()), "atmel_usb_dfu.inf", false, true);
+                            dpinstInstaller(InstallAction.Uninstall, Path.Combine(savedState[Keys.AtmelUSBDir].ToString(), savedState[Keys.DPInstName].ToString()), infFiles.AtmelUSB, false, true);
                         }
                     }
                     // Runs only when the user chose to remove drivers, so port reservations
@@ -665,9 +665,9 @@ namespace Setup.CustomActions
                             // With no name given, all five packages are removed in one dpinst run.
                             myProcessStartInfo.Arguments += "/U \"" + infFiles.FDTIBus + "\" ";
                             myProcessStartInfo.Arguments += "/U \"" + infFiles.FDTIPort + "\" ";
-                            myProcessStartInfo.Arguments += "/U \"" + "at32uc3xxx_cdc.inf" + "\" ";
-                            myProcessStartInfo.Arguments += "/U \"" + "avr_cdc.inf" + "\" ";
-                            myProcessStartInfo.Arguments += "/U \"" + "atmel_usb_dfu.inf" + "\"";
+                            myProcessStartInfo.Arguments += "/U \"" + infFiles.AtmelVirtualCOMa + "\" ";
+                            myProcessStartInfo.Arguments += "/U \"" + infFiles.AtmelVirtualCOMb + "\" ";
+                            myProcessStartInfo.Arguments += "/U \"" + infFiles.AtmelUSB + "\"";
                         }
                         reportInfo("This is the Argument:\n" + myProcessStartInfo.Arguments, myCaptionInfo);
                         try
@@ -1094,7 +1094,7 @@ namespace Setup.CustomActions
                         return process.MainWindowHandle;
                     }
                 }
-                return new IntPtr(0);
+                return IntPtr.Zero;
             }
 
             #region IWin32Window Members
