@@ -36,8 +36,8 @@ namespace Setup.CustomActions
         // These are the names of the driver-files
         private struct infFiles
         {
-            internal const string FDTIBus = "ftdibus.inf";
-            internal const string FDTIPort = "ftdiport.inf";
+            internal const string FTDIBus = "ftdibus.inf";
+            internal const string FTDIPort = "ftdiport.inf";
             internal const string AtmelVirtualCOMa = "at32uc3xxx_cdc.inf";
             internal const string AtmelVirtualCOMb = "avr_cdc.inf";
             internal const string AtmelUSB = "atmel_usb_dfu.inf";
@@ -69,7 +69,7 @@ namespace Setup.CustomActions
             showMessageBox(theSavedState, theText, theCaption, MessageBoxButtons.OK, MessageBoxIcon.Warning);
         }
         /// <summary>
-        /// Prompts the User if the FDTI USB-Driver should be uninstalled
+        /// Prompts the User if the FTDI USB-Driver should be uninstalled
         /// </summary>
         /// <returns></returns>
         private System.Windows.Forms.DialogResult askUserToUninstallFTDIDrivers(IDictionary theSavedState)
@@ -311,8 +311,8 @@ namespace Setup.CustomActions
                 {
                     // Bus and port packages are removed in two separate calls, each naming one
                     // .inf file for dpinst.
-                    dpinstInstaller(InstallAction.Uninstall, Path.Combine(savedState[Keys.FTDIDir].ToString(), savedState[Keys.DPInstName].ToString()), infFiles.FDTIBus, true, false);
-                    dpinstInstaller(InstallAction.Uninstall, Path.Combine(savedState[Keys.FTDIDir].ToString(), savedState[Keys.DPInstName].ToString()), infFiles.FDTIPort, true, false);
+                    dpinstInstaller(InstallAction.Uninstall, Path.Combine(savedState[Keys.FTDIDir].ToString(), savedState[Keys.DPInstName].ToString()), infFiles.FTDIBus, true, false);
+                    dpinstInstaller(InstallAction.Uninstall, Path.Combine(savedState[Keys.FTDIDir].ToString(), savedState[Keys.DPInstName].ToString()), infFiles.FTDIPort, true, false);
 
                     if (isInstallAtmeldrivers)
                     {
@@ -371,8 +371,8 @@ namespace Setup.CustomActions
                     // precedes the dpinst calls.
                     promptUserToUnplugMachine(savedState);
 
-                    dpinstInstaller(InstallAction.Uninstall, Path.Combine(savedState[Keys.FTDIDir].ToString(), savedState[Keys.DPInstName].ToString()), infFiles.FDTIBus, true, false);
-                    dpinstInstaller(InstallAction.Uninstall, Path.Combine(savedState[Keys.FTDIDir].ToString(), savedState[Keys.DPInstName].ToString()), infFiles.FDTIPort, true, false);
+                    dpinstInstaller(InstallAction.Uninstall, Path.Combine(savedState[Keys.FTDIDir].ToString(), savedState[Keys.DPInstName].ToString()), infFiles.FTDIBus, true, false);
+                    dpinstInstaller(InstallAction.Uninstall, Path.Combine(savedState[Keys.FTDIDir].ToString(), savedState[Keys.DPInstName].ToString()), infFiles.FTDIPort, true, false);
 
                     delIgnoreFtdiSerNumberKey();
                     if (isInstallAtmeldrivers)
@@ -663,8 +663,8 @@ namespace Setup.CustomActions
                         else
                         {
                             // With no name given, all five packages are removed in one dpinst run.
-                            myProcessStartInfo.Arguments += "/U \"" + infFiles.FDTIBus + "\" ";
-                            myProcessStartInfo.Arguments += "/U \"" + infFiles.FDTIPort + "\" ";
+                            myProcessStartInfo.Arguments += "/U \"" + infFiles.FTDIBus + "\" ";
+                            myProcessStartInfo.Arguments += "/U \"" + infFiles.FTDIPort + "\" ";
                             myProcessStartInfo.Arguments += "/U \"" + infFiles.AtmelVirtualCOMa + "\" ";
                             myProcessStartInfo.Arguments += "/U \"" + infFiles.AtmelVirtualCOMb + "\" ";
                             myProcessStartInfo.Arguments += "/U \"" + infFiles.AtmelUSB + "\"";
@@ -925,20 +925,20 @@ namespace Setup.CustomActions
         /// <summary>
         /// Gets the global profile path and appends the Manufacturer name and a product sub-directory
         /// </summary>
-        /// <param name="theStateServer"></param>
+        /// <param name="theSavedState"></param>
         /// <returns></returns>
-        private string getGlobalProfilePath(IDictionary theStateServer)
+        private string getGlobalProfilePath(IDictionary theSavedState)
         {
-            return addProductSubDirectory(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), theStateServer);
+            return addProductSubDirectory(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), theSavedState);
         }
         /// <summary>
         /// Gets the user profile path and appends the Manufacturer name and a product sub-directory
         /// </summary>
-        /// <param name="theStateServer"></param>
+        /// <param name="theSavedState"></param>
         /// <returns></returns>
-        private string getUserProfilePath(IDictionary theStateServer)
+        private string getUserProfilePath(IDictionary theSavedState)
         {
-            return addProductSubDirectory(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), theStateServer); 
+            return addProductSubDirectory(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), theSavedState); 
         }
         /// <summary>
         /// Appends the Manufacturer name and product sub-directory to a given path
